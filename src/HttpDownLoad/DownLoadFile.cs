@@ -187,6 +187,8 @@ namespace HttpDownLoad
                 bool isSuccess = HttpDownLoadHelper.DownloadFile(httpFullPath, localFullPath);
                 if (!isSuccess)
                 {
+                    // A failed fetch leaves an empty or partial list behind, which the next run would reuse.
+                    if (File.Exists(localFullPath)) File.Delete(localFullPath);
                     throw new Exception("下载FileList.txt失败，路径为：" + httpFullPath);
                 }
             }
