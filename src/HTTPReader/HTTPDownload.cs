@@ -48,18 +48,18 @@ namespace HTTPDownload {
 
                 if (args[0].Contains("-url:"))
                 {
-                    HTTPReaderExe.mUrl = args[0].Substring(6);
+                    HTTPReaderExe.mUrl = args[0].Substring(5);
                 }
 
                 if (args[1].Contains("-dest:"))
                 {
-                    HTTPReaderExe.mDest = args[1].Substring(7);
+                    HTTPReaderExe.mDest = args[1].Substring(6);
                 }
 
 		// extra parameter not mandatory so length can be 2 or 3
                 if ((args.Length == 3) && args[2].Contains("-size:"))
                 {
-                    HTTPReaderExe.mTargetSize = int.Parse(args[2].Substring(7));
+                    HTTPReaderExe.mTargetSize = int.Parse(args[2].Substring(6));
                 }
 
                 if (HTTPReaderExe.mUrl.Contains("BOOKSHARE.ORG/Download/") || HTTPReaderExe.mUrl.Contains("bookshare.org/download/"))

@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace HttpDownLoad.Tests
+{
+    /// <summary>
+    /// HTTPReader.exe run through its entry point as a user runs it. Its Main keeps its state in
+    /// statics, so these tests stay in one class and never run in parallel with each other.
+    /// </summary>
+    public class HttpReaderTests
+    {
+        private static int Run(params string[] args)
+        {
+            return (int)typeof(HTTPDownload.TrustAllCertificatePolicy).Assembly.EntryPoint.Invoke(null, new object[] { args });
+        }
+
+        private static string NewDest()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "HttpDownLoadTests");
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, Guid.NewGuid().ToString("N") + ".bin");
+        }
+
+        [Fact]
+        public void DownloadsTheUrlToTheDestination()
+        {
+            using (var server = new TestServer())
+            {
+                var data = new byte[40000];
+                new Random(1).NextBytes(data);
+                server.Files["/f.bin"] = data;
+                string dest = NewDest();
+
+                Assert.Equal(0, Run("-url:" + server.Root + "/f.bin", "-dest:" + dest, "-size:" + data.Length));
+                Assert.Equal(data, File.ReadAllBytes(dest));
+            }
+        }
+
+        [Fact]
+        public void ExitCodes()
+        {
+            var help = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(help);
+            try
+            {
+                Assert.Equal(0, Run("/?"));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Possible parameters are:", help.ToString());
+
+            using (var server = new TestServer())
+            {
+                server.Files["/f.bin"] = new byte[10];
+                string dest = NewDest();
+
+                Assert.Equal(7, Run("-url:" + server.Root + "/missing.bin", "-dest:" + dest));
+                Assert.Equal(7, Run("-url:" + server.Root + "/BOOKSHARE.ORG/Download/book.zip", "-dest:" + dest));
+                Assert.Equal(7, Run("-url:" + server.Root + "/?https://nlsbard.loc.gov/cgi-bin/nlsbardprod/downloadbook.cgi?id=1", "-dest:" + dest));
+                Assert.Equal(new[] { "/missing.bin " }, server.Requests.ToArray());
+                Assert.Equal(5, Run("-url:" + server.Root + "/f.bin", "-dest:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "f.bin")));
+            }
+        }
+    }
+}
