@@ -75,6 +75,8 @@ namespace HTTPDownload {
                 {
                     ServicePointManager.CertificatePolicy = new TrustAllCertificatePolicy();
                     Thread myThread = new Thread(mHTTPReaderExe.ReadThread);
+                    // a background thread lets the process end on a timeout while the read still runs
+                    myThread.IsBackground = true;
 
                     HTTPReaderExe.lastRead = 0;
                     mWaitForThread = new AutoResetEvent(false);
@@ -164,6 +166,7 @@ namespace HTTPDownload {
 
                     if (lTimeFristTry == 0 || elapsed.TotalSeconds < 30)
                     {
+                        HttpWebResponse resp = null;
                         try
                         {
 
@@ -172,7 +175,7 @@ namespace HTTPDownload {
                             request.Method = "GET";
                             request.Timeout = 10 * 1000;
 
-                            HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
+                            resp = (HttpWebResponse)request.GetResponse();
 
                             Stream s = resp.GetResponseStream();
 
@@ -240,6 +243,14 @@ namespace HTTPDownload {
                             }
 
                             lTimeFristTry = DateTime.Now.Ticks;
+                        }
+                        finally
+                        {
+                            // closes the response, its stream and the file on every path
+                            if (resp != null)
+                                resp.Close();
+                            if (reader != null)
+                                reader.Close();
                         }
                     }
                     else

@@ -219,10 +219,14 @@ namespace HttpDownLoad
                         continue;
                     }
 
+                    long fileLength;
+                    if (!long.TryParse(fileInfo.Split('|')[1], out fileLength))
+                        continue;
+
                     var file = new SourceFileInfo
                     {
                         FilePath = fileInfo.Split('|')[0],
-                        FileLength = int.Parse(fileInfo.Split('|')[1])
+                        FileLength = fileLength
                     };
                     list.Add(file);
                 }

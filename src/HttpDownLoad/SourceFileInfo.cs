@@ -13,6 +13,6 @@ namespace HttpDownLoad
         /// <summary>
         /// 文件长度
         /// </summary>
-        public int FileLength { get; set; }
+        public long FileLength { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -63,6 +64,19 @@ namespace HttpDownLoad.Tests
                 Assert.Equal(7, Run("-url:" + server.Root + "/?https://nlsbard.loc.gov/cgi-bin/nlsbardprod/downloadbook.cgi?id=1", "-dest:" + dest));
                 Assert.Equal(new[] { "/missing.bin " }, server.Requests.ToArray());
                 Assert.Equal(5, Run("-url:" + server.Root + "/f.bin", "-dest:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "f.bin")));
+
+                // A read that stalls after the first bytes ends with 3 after two minutes, and the
+                // process exits then, as its own process, though the read still goes on.
+                server.Files["/slow.bin"] = new byte[100000];
+                server.Stall.Add("/slow.bin");
+                string exe = typeof(HTTPDownload.TrustAllCertificatePolicy).Assembly.Location;
+                using (Process reader = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -url:" + server.Root + "/slow.bin -dest:" + dest) { UseShellExecute = false }))
+                {
+                    bool exited = reader.WaitForExit(150 * 1000);
+                    if (!exited) reader.Kill();
+                    Assert.True(exited);
+                    Assert.Equal(3, reader.ExitCode);
+                }
             }
         }
     }

@@ -10,12 +10,14 @@ namespace HttpDownLoad.Tests
     /// <summary>
     /// A small HTTP server on 127.0.0.1 for the tests: serves bytes from memory, answers
     /// "Range: bytes=N-" with 206 and the rest, 404 for unknown paths, and fails a path once with 500.
+    /// A path in Stall gets its first 20000 bytes at once, then one byte every half second.
     /// </summary>
     public sealed class TestServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly HashSet<string> FailOnce = new HashSet<string>();
+        public readonly HashSet<string> Stall = new HashSet<string>();
         /// <summary>"path range" of each request, in the order they came.</summary>
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         public string Root { get; }
@@ -53,7 +55,22 @@ namespace HttpDownLoad.Tests
                         response.AddHeader("Content-Range", "bytes " + start + "-" + (body.Length - 1) + "/" + body.Length);
                     }
                     response.ContentLength64 = body.Length - start;
-                    response.OutputStream.Write(body, start, body.Length - start);
+                    int first = Stall.Contains(path) ? 20000 : body.Length - start;
+                    response.OutputStream.Write(body, start, first);
+                    try
+                    {
+                        for (int i = start + first; i < body.Length; i++)
+                        {
+                            Thread.Sleep(500);
+                            response.OutputStream.Write(body, i, 1);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // the client went away
+                        response.Abort();
+                        continue;
+                    }
                 }
                 response.Close();
             }
