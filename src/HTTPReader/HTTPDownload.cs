@@ -171,7 +171,7 @@ namespace HTTPDownload {
                         {
 
                             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(mUrl);
-                            request.UserAgent = request.UserAgent = @"Mozilla/4.0 (compatible; MSIE 6.0; Windows CE)";
+                            request.UserAgent = @"Mozilla/4.0 (compatible; MSIE 6.0; Windows CE)";
                             request.Method = "GET";
                             request.Timeout = 10 * 1000;
 
