@@ -152,7 +152,7 @@ namespace HTTPDownload {
                 long lTimeStart = DateTime.Now.Ticks;
                 long lTimeFristTry = 0;
 
-                BinaryWriter reader = null;
+                BinaryWriter writer = null;
 
                 while (!bDone)
                 {
@@ -186,11 +186,11 @@ namespace HTTPDownload {
 
                             if (File.Exists(mDest) && lTotalBytes > 0)
                             {
-                                reader = new BinaryWriter(File.Open(mDest, FileMode.Append));
+                                writer = new BinaryWriter(File.Open(mDest, FileMode.Append));
                             }
                             else
                             {
-                                reader = new BinaryWriter(File.Open(mDest, FileMode.Create));
+                                writer = new BinaryWriter(File.Open(mDest, FileMode.Create));
                             }
 
                             currentRead = 0;
@@ -203,7 +203,7 @@ namespace HTTPDownload {
                                 currentRead += buffer.Length;
                                 if (currentRead > lTotalBytes)
                                 {
-                                    reader.Write(buffer, 0, buffer.Length);
+                                    writer.Write(buffer, 0, buffer.Length);
                                     lTotalBytes += buffer.Length;
                                 }
 
@@ -213,7 +213,7 @@ namespace HTTPDownload {
                             bDone = true;
 
                             r.Close();
-                            reader.Close();
+                            writer.Close();
                         }
                         catch (System.IO.IOException)
                         {
@@ -233,8 +233,8 @@ namespace HTTPDownload {
                         catch (Exception)
                         {
                             Thread.Sleep(5 * 1000);
-                            if (reader != null)
-                                reader.Close();
+                            if (writer != null)
+                                writer.Close();
 
                             if (lTimeFristTry == 0)
                             {
@@ -249,8 +249,8 @@ namespace HTTPDownload {
                             // closes the response, its stream and the file on every path
                             if (resp != null)
                                 resp.Close();
-                            if (reader != null)
-                                reader.Close();
+                            if (writer != null)
+                                writer.Close();
                         }
                     }
                     else
