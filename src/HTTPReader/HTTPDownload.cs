@@ -82,7 +82,7 @@ namespace HTTPDownload {
                     mWaitForThread = new AutoResetEvent(false);
 
                     myThread.Start();
-                    bool time_expired = false;
+                    bool thread_ended = false;
 
                     do
                     {
@@ -92,11 +92,11 @@ namespace HTTPDownload {
                         if (mWaitForThread.WaitOne(1 * 60 * 1000, false))
                         {
                             // thread has ended
-                            time_expired = true;
+                            thread_ended = true;
                         }
-                    } while ((!time_expired && (HTTPReaderExe.currentRead == 0 || HTTPReaderExe.lastRead != HTTPReaderExe.currentRead)));
+                    } while ((!thread_ended && (HTTPReaderExe.currentRead == 0 || HTTPReaderExe.lastRead != HTTPReaderExe.currentRead)));
 
-                    if (time_expired == false)
+                    if (thread_ended == false)
                         errorCode = ErrorCode.DownLoadReadTimeOutExpire;
 
                     mWaitForThread.Close();
