@@ -150,7 +150,7 @@ namespace HTTPDownload {
                 long lTotalBytes = 0;
 
                 long lTimeStart = DateTime.Now.Ticks;
-                long lTimeFristTry = 0;
+                long lTimeLastFailure = 0;
 
                 BinaryWriter writer = null;
 
@@ -158,13 +158,13 @@ namespace HTTPDownload {
                 {
                     TimeSpan elapsed = new TimeSpan(0);
 
-                    if (lTimeFristTry > 0)
+                    if (lTimeLastFailure > 0)
                     {
-                        long lElasped = lTimeFristTry - lTimeStart;
-                        elapsed = new TimeSpan(lElasped);
+                        long lElapsed = lTimeLastFailure - lTimeStart;
+                        elapsed = new TimeSpan(lElapsed);
                     }
 
-                    if (lTimeFristTry == 0 || elapsed.TotalSeconds < 30)
+                    if (lTimeLastFailure == 0 || elapsed.TotalSeconds < 30)
                     {
                         HttpWebResponse resp = null;
                         try
@@ -236,13 +236,13 @@ namespace HTTPDownload {
                             if (writer != null)
                                 writer.Close();
 
-                            if (lTimeFristTry == 0)
+                            if (lTimeLastFailure == 0)
                             {
                                 lTimeStart = DateTime.Now.Ticks;
 
                             }
 
-                            lTimeFristTry = DateTime.Now.Ticks;
+                            lTimeLastFailure = DateTime.Now.Ticks;
                         }
                         finally
                         {
